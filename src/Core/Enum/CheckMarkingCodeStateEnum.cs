@@ -1,0 +1,9 @@
+namespace ElriZa.Core.Enum
+{
+    public enum CheckMarkingCodeStateEnum
+    {
+        None,
+        Loading,
+        Finished
+    }
+}

@@ -1,0 +1,13 @@
+namespace ElriZa.Core.Enum
+{
+    public enum TypeMarkingCodeVerificationEnum
+    {
+        WithoutVerification,
+
+        LocalTSPIoT,
+
+        CloudTSPIoT,
+
+        CheckingForPermissiveRegime
+    }
+}

@@ -1,0 +1,8 @@
+namespace ElriZa.UI
+{
+    public enum IconType
+    {
+        Configuration,
+        Availability
+    }
+}
