@@ -176,7 +176,7 @@ namespace ElriZa.Core
                     Logger.Info("Marking code object: " + jsonMarkingCode);
                     try
                     {
-                        _ = apiClient.IsActiveScannerServiceTariff();
+                        apiClient.IsActiveScannerServiceTariff();
                     }
                     catch (SyririoKassaApiException ex)
                     {

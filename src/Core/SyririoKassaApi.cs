@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Net;
 using System.Net.Http;
 using System.Security.Cryptography;
@@ -22,7 +23,7 @@ namespace ElriZa.Core
         private readonly string shopId;
         private readonly string secret;
         
-        private const string baseUrl = "https://cashdesk-service.example";
+        private static readonly string baseUrl = ConfigurationManager.AppSettings["SyririoKassaApiUrl"];
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
         
         public SyririoKassaApi(HttpClient httpClient, string shopId, string secret)

@@ -1,7 +1,6 @@
 /*
  * Asks for a marking code return without verification, carrying the code as one string.
  */
-using ElriZa.Core.Base;
 using ElriZa.Helpers;
 using System;
 using System.Runtime.CompilerServices;

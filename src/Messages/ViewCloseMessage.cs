@@ -1,15 +1,14 @@
 /*
- * Names the window type to close, wrapped in a TypeDelegator; the property stays settable after
- * construction.
+ * Names the window type to close; the property stays settable after construction.
  */
-using System.Reflection;
+using System;
 
 namespace ElriZa.Messages;
 
 public class ViewCloseMessage : TinyMessenger.TinyMessageBase
 {
-    public TypeDelegator WindowType { get; set; }
-    public ViewCloseMessage(object sender, TypeDelegator windowType) : base(sender)
+    public Type WindowType { get; set; }
+    public ViewCloseMessage(object sender, Type windowType) : base(sender)
     {
         WindowType = windowType;
     }

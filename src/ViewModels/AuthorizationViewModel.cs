@@ -260,7 +260,7 @@ namespace ElriZa.ViewModels
             IsLoading = true;
 
             try {
-                _ = apiClient.CashierLogin(UserId.Value, UserPassword);
+                apiClient.CashierLogin(UserId.Value, UserPassword);
             } catch(SyririoKassaApiException e) {
                 IsLoading = false;
                 ErrorMessage = e.Desctiption;

@@ -5,7 +5,6 @@
  * window through WindowHelper, and hyperlinks open outside the window.
  */
 using System.Windows;
-using Microsoft.Xaml.Behaviors;
 using System.ComponentModel;
 using ElriZa.Helpers;
 using ElriZa.Messages;
