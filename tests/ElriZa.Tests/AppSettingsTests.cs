@@ -1,0 +1,94 @@
+using System;
+using System.Collections.Generic;
+using System.IO.Ports;
+using System.Linq;
+using System.Threading.Tasks;
+using ElriZa.Core;
+using ElriZa.Messages;
+using Xunit;
+using UserSettings = ElriZa.Properties.Settings;
+
+namespace ElriZa.Tests
+{
+    [Collection(AppCollection.Name)]
+    public class AppSettingsTests : AppTest
+    {
+        private static readonly Dictionary<string, Action<AppSettings>> ComValues = new Dictionary<string, Action<AppSettings>>
+        {
+            ["ComDevicePort"] = settings => settings.ComDevicePort = "COM3",
+            ["ComDeviceBaudRate"] = settings => settings.ComDeviceBaudRate = 19200,
+            ["ComDeviceParity"] = settings => settings.ComDeviceParity = Parity.Even,
+            ["ComDeviceDataBit"] = settings => settings.ComDeviceDataBit = 8,
+            ["ComDeviceStopBit"] = settings => settings.ComDeviceStopBit = StopBits.One,
+        };
+
+        public AppSettingsTests()
+        {
+            // stores what earlier tests left staged, forgets all that is stored, then lets
+            // SaveChanges recompute the cached IsConfigured
+            App.Settings.ShopId = string.Empty;
+            App.Settings.SaveChanges();
+            UserSettings.Default.Reset();
+            App.Settings.ShopId = string.Empty;
+            App.Settings.SaveChanges();
+        }
+
+        [Fact]
+        public async Task SaveChanges_StoresTheValuesAndPublishesTheirKeys()
+        {
+            var published = Expect<SettingsChangedMessage>();
+            App.Settings.ShopId = "shop-7";
+            App.Settings.TSPIoTPort = 8443;
+            App.Settings.ValidateInGIS = true;
+            Assert.Equal("", App.Settings.ShopId);
+
+            App.Settings.SaveChanges();
+            UserSettings.Default.Reload();
+
+            Assert.Equal(("shop-7", 8443, true), (App.Settings.ShopId, App.Settings.TSPIoTPort, App.Settings.ValidateInGIS));
+            Assert.Equal(new[] { "ShopId", "TSPIoTPort", "ValidateInGIS" }, (await published).ChangedSettings);
+        }
+
+        [Fact]
+        public void UnsetComValues_HaveDefaults()
+        {
+            Assert.Equal(9600, App.Settings.ComDeviceBaudRate);
+            Assert.Equal(Parity.None, App.Settings.ComDeviceParity);
+            Assert.Equal(5, App.Settings.ComDeviceDataBit);
+            Assert.Equal(StopBits.None, App.Settings.ComDeviceStopBit);
+        }
+
+        [Theory]
+        [InlineData(null)]
+        [InlineData("ComDevicePort")]
+        [InlineData("ComDeviceBaudRate")]
+        [InlineData("ComDeviceParity")]
+        [InlineData("ComDeviceDataBit")]
+        [InlineData("ComDeviceStopBit")]
+        public void IsConfigured_OnceThePortAndFourComValuesAreSaved(string unsaved)
+        {
+            Assert.False(App.Settings.IsConfigured);
+
+            foreach (var save in ComValues.Where(value => value.Key != unsaved))
+            {
+                save.Value(App.Settings);
+            }
+            App.Settings.SaveChanges();
+
+            Assert.Equal(unsaved == null, App.Settings.IsConfigured);
+        }
+
+        [Theory]
+        [InlineData("shop-7", "s3cret", true)]
+        [InlineData("shop-7", "", false)]
+        [InlineData("", "s3cret", false)]
+        public void IsAuthorized_NeedsShopIdAndSecret(string shopId, string secret, bool authorized)
+        {
+            App.Settings.ShopId = shopId;
+            App.Settings.ShopSecret = secret;
+            App.Settings.SaveChanges();
+
+            Assert.Equal(authorized, App.Settings.IsAuthorized);
+        }
+    }
+}
