@@ -115,7 +115,6 @@ public static class CashDeskService
             }
             return Results.Json(result);
         });
-        api.MapFallback(() => Error("Не найдено", "Такого метода нет в заглушке облачного сервиса", 404));
 
         app.MapGet("/update/feed.json", (HttpRequest request) => Results.Json(new JsonObject
         {
@@ -139,7 +138,8 @@ public static class CashDeskService
     }
 
     /// <summary>
-    /// is_valid, is_can_be_sold and reason from the code's structure and, if given, a TS PIoT answer item.
+    /// is_valid, is_can_be_sold and reason from the code's structure, a TS PIoT answer item if given,
+    /// and whether the TS PIoT stand-in holds the code as sold.
     /// </summary>
     private static JsonObject Judge(MarkingInfo info, JsonObject? item)
     {
@@ -149,16 +149,19 @@ public static class CashDeskService
         if (valid && item is not null)
         {
             var entries = (item["codes"] as JsonArray)?.OfType<JsonObject>().ToList() ?? new List<JsonObject>();
-            var entry = entries.FirstOrDefault(e => (string?)e["cis"] == info.Cis) ?? entries.FirstOrDefault();
+            var entry = entries.FirstOrDefault(e => (string?)e["cis"] == info.Cis);
             (valid, canBeSold, reason) = (Number(item["code"]), entry) switch
             {
                 (not 0.0, _) => (false, false, $"ТС ПИоТ вернул ошибку: {item["description"]}"),
                 (_, null) => (false, false, "ТС ПИоТ не вернул сведений о коде"),
                 _ when !Bool(entry["found"]) => (false, false, "Код не найден в ТС ПИоТ"),
                 _ when !Bool(entry["valid"]) => (false, false, "ТС ПИоТ признал код недействительным"),
-                _ when Bool(entry["sold"]) => (true, false, "Товар с этим кодом уже продан; возможен возврат"),
                 _ => (true, true, (string?)null)
             };
+        }
+        if (valid && LocalTsPiot.Sold.ContainsKey(info.Cis))
+        {
+            (valid, canBeSold, reason) = (false, false, "Товар с этим кодом уже продан; возможен только возврат");
         }
         return new JsonObject { ["is_valid"] = valid, ["is_can_be_sold"] = canBeSold, ["reason"] = reason };
     }

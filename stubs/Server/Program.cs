@@ -21,7 +21,7 @@ public static class Program
                     return SerialScan.Run(args.Skip(1).ToArray());
                 default:
                     Console.Error.WriteLine("Использование:");
-                    Console.Error.WriteLine("  serve [--config ПУТЬ] [--emergency]");
+                    Console.Error.WriteLine("  serve [--emergency]");
                     Console.Error.WriteLine("  scan ПОРТ КОД [--ending HEX] [--baud N]   (\\x1d в КОДЕ = символ GS)");
                     return 2;
             }
@@ -46,25 +46,20 @@ public static class Program
 
     private static async Task Serve(string[] args)
     {
-        var configPath = Path.Combine(AppContext.BaseDirectory, "stub-config.json");
         var emergency = false;
-        for (var i = 0; i < args.Length; i++)
+        foreach (var arg in args)
         {
-            if (args[i] == "--config" && i + 1 < args.Length)
-            {
-                configPath = args[++i];
-            }
-            else if (args[i] == "--emergency")
+            if (arg == "--emergency")
             {
                 emergency = true;
             }
             else
             {
-                throw new ArgumentException($"Неизвестный параметр: {args[i]}");
+                throw new ArgumentException($"Неизвестный параметр: {arg}");
             }
         }
 
-        var config = StubConfig.Load(configPath);
+        var config = StubConfig.Load(Path.Combine(AppContext.BaseDirectory, "stub-config.json"));
         var cashDesk = CashDeskService.Build(config);
         var tsPiot = LocalTsPiot.Build(config, emergency);
         Console.WriteLine($"Облачный сервис: http://127.0.0.1:{config.CashDeskPort}, магазин {config.ShopId}");
