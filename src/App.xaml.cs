@@ -40,7 +40,7 @@ namespace ElriZa
             MessageHub = new TinyMessengerHub();
             Settings = AppSettings.GetInstance();
 
-            MessageHub.Subscribe<AppExitMessage>(_ => Dispatcher.BeginInvoke(new Action(Shutdown)));
+            MessageHub.Subscribe<AppExitMessage>(_ => Dispatcher.BeginInvoke(new Action(EndProcess)));
             MessageHub.Subscribe<LogoutMessage>(_ => Dispatcher.BeginInvoke(new Action(Restart)));
             MessageHub.Subscribe<AppDoUpdatestMessage>(_ => Task.Run(DownloadAndStartUpdate));
 
@@ -58,12 +58,23 @@ namespace ElriZa
         }
 
         /// <summary>
-        /// Перезапуск программы
+        /// Завершение программы: значок убирается из трея, а процесс завершается без Shutdown,
+        /// который снова закрыл бы окна и запустил их обработчики закрытия
+        /// </summary>
+        private void EndProcess()
+        {
+            ((IDisposable)tray).Dispose();
+            Environment.Exit(0);
+        }
+
+        /// <summary>
+        /// Перезапуск программы: значок убирается из трея до запуска нового экземпляра
         /// </summary>
         private void Restart()
         {
+            ((IDisposable)tray).Dispose();
             Process.Start(ResourceAssembly.Location);
-            Shutdown();
+            Environment.Exit(0);
         }
 
         /// <summary>
