@@ -196,11 +196,17 @@ namespace ElriZa.Core
         /// </summary>
         private void OnWindowClose(ViewCloseMessage message)
         {
-            // Закрыть окно авторизации
+            // Закрыть окно авторизации. Окно, закрытое крестиком, уже закрывается само; иначе его
+            // закрытие снова пришлёт это сообщение, и ядро настроится по нему
             if (message.WindowType.Equals(typeof(AuthorizationView)) && authorizationView != null)
             {
-                authorizationView.Close();
+                var view = authorizationView;
                 authorizationView = null;
+                if (message.Sender != view)
+                {
+                    view.Close();
+                    return;
+                }
             }
 
             // Закрыть окно настроек

@@ -70,8 +70,9 @@ namespace ElriZa.UI.UserControls
 
         private void OnTextBoxLoaded(object sender, RoutedEventArgs e)
         {
-            // The toggle lives inside the TextBox's template, which is in the visual tree only
-            // once the box has loaded; without it the box stays masked.
+            // The toggle lives inside the TextBox's template. A box in a collapsed panel is never
+            // measured, so its template is applied here first; without it the box stays masked.
+            PART_TextBox.ApplyTemplate();
             eyeToggle = FindVisualChild<ToggleButton>(PART_TextBox, "PART_EyeToggle");
 
             if (eyeToggle != null)
