@@ -596,7 +596,7 @@ namespace ElriZa.ViewModels
             String barcodeMessageFromComDevice = message.Recieved;
 
             String barcode = barcodeMessageFromComDevice.Split('|')[0];
-            String code = barcodeMessageFromComDevice.Split('|')[1];
+            String code = barcodeMessageFromComDevice.Split('|').ElementAtOrDefault(1) ?? String.Empty;
 
             if (code.Length > 0)
             {
