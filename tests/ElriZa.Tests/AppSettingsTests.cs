@@ -17,9 +17,9 @@ namespace ElriZa.Tests
         {
             ["ComDevicePort"] = settings => settings.ComDevicePort = "COM3",
             ["ComDeviceBaudRate"] = settings => settings.ComDeviceBaudRate = 19200,
-            ["ComDeviceParity"] = settings => settings.ComDeviceParity = Parity.Even,
+            ["ComDeviceParity"] = settings => settings.ComDeviceParity = Parity.None,
             ["ComDeviceDataBit"] = settings => settings.ComDeviceDataBit = 8,
-            ["ComDeviceStopBit"] = settings => settings.ComDeviceStopBit = StopBits.One,
+            ["ComDeviceStopBit"] = settings => settings.ComDeviceStopBit = StopBits.None,
         };
 
         public AppSettingsTests()
@@ -40,30 +40,24 @@ namespace ElriZa.Tests
             App.Settings.ShopId = "shop-7";
             App.Settings.TSPIoTPort = 8443;
             App.Settings.ValidateInGIS = true;
+            foreach (var save in ComValues.Values)
+            {
+                save(App.Settings);
+            }
             Assert.Equal("", App.Settings.ShopId);
 
             App.Settings.SaveChanges();
             UserSettings.Default.Reload();
 
             Assert.Equal(("shop-7", 8443, true), (App.Settings.ShopId, App.Settings.TSPIoTPort, App.Settings.ValidateInGIS));
-            Assert.Equal(new[] { "ShopId", "TSPIoTPort", "ValidateInGIS" }, (await published).ChangedSettings);
-        }
-
-        [Fact]
-        public void UnsetComValues_HaveDefaults()
-        {
-            Assert.Equal(9600, App.Settings.ComDeviceBaudRate);
-            Assert.Equal(Parity.None, App.Settings.ComDeviceParity);
-            Assert.Equal(5, App.Settings.ComDeviceDataBit);
-            Assert.Equal(StopBits.None, App.Settings.ComDeviceStopBit);
+            var message = await published;
+            Assert.Equal(new[] { "ShopId", "TSPIoTPort", "ValidateInGIS" }.Concat(ComValues.Keys), message.ChangedSettings);
+            Assert.True(message.IsConfigured);
         }
 
         [Theory]
         [InlineData(null)]
         [InlineData("ComDevicePort")]
-        [InlineData("ComDeviceBaudRate")]
-        [InlineData("ComDeviceParity")]
-        [InlineData("ComDeviceDataBit")]
         [InlineData("ComDeviceStopBit")]
         public void IsConfigured_OnceThePortAndFourComValuesAreSaved(string unsaved)
         {

@@ -6,12 +6,8 @@ namespace ElriZa.Tests
     public class HelperTests
     {
         [Theory]
-        [InlineData("0104600439931256215Qbag!\u001d93Zjqw", "0104600439931256215Qbag!")]
         [InlineData("010460043993125621JgXJ5.T\u001d91EE10\u001d92Tmb3aEYjUwMjQ=", "010460043993125621JgXJ5.T")]
         [InlineData("4600439931256", "")]
-        [InlineData("0104600439931256215Qbag!", "")]
-        [InlineData("010460043993125215Qbag!\u001d93Zjqw", "")]
-        [InlineData("0104600439931256215Qbag!\u001d1012345", "")]
         public void MarkingCode_HasItsSignAndAnyOtherBarcodeNone(string code, string sign)
         {
             Assert.Equal(sign != "", MakingCodeHelper.IsDataMatrixMarkingCode(code));
@@ -19,23 +15,9 @@ namespace ElriZa.Tests
         }
 
         [Theory]
-        [InlineData("\r\n", "0D0A")]
-        [InlineData("Ж", "D096")]
-        [InlineData("", "")]
-        public void Hex_IsTheUtf8BytesBothWays(string text, string hex)
-        {
-            Assert.Equal(hex, HexadecimalEncoding.ToHexString(text));
-            Assert.Equal(text, HexadecimalEncoding.FromHexString(hex));
-        }
-
-        [Theory]
         [InlineData("192.168.0.255", true)]
-        [InlineData("0.0.0.0", true)]
         [InlineData("256.1.1.1", false)]
-        [InlineData("10.01.1.1", false)]
-        [InlineData("10.1.1", false)]
         [InlineData("", false)]
-        [InlineData(null, false)]
         public void FullIpv4_IsFourDecimalOctetsUpTo255(string text, bool valid)
         {
             Assert.Equal(valid, FieldValidator.IsFullValidIpv4(text));

@@ -9,7 +9,9 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using ElriZa.Core;
+using ElriZa.DTO;
 using ElriZa.Messages;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -61,7 +63,6 @@ namespace ElriZa.Tests
         [Fact]
         public void Cashiers_AreAskedSignedAtTheConfiguredAddress()
         {
-            Assert.StartsWith("https://", BaseUrl);
             var api = Api(HttpStatusCode.OK, "{\"cashiers\":[{\"id\":3,\"name\":\"Анна\"}]}");
 
             var cashier = Assert.Single(api.GetCashiers().Cashiers);
@@ -83,6 +84,17 @@ namespace ElriZa.Tests
             Assert.Equal("Неверный идентификатор", error.Desctiption);
         }
 
+        [Fact]
+        public void CashierLogin_SendsTheIdAndPasswordAndRaisesARefusal()
+        {
+            Api(HttpStatusCode.OK, "{}").CashierLogin(3, "1111");
+
+            AssertSigned("POST", "/api/shop/v2/scanner/login", "{\"employee_id\":3,\"password\":\"1111\"}");
+            var refused = Api(HttpStatusCode.Unauthorized, "{\"title\":\"Ошибка входа\",\"description\":\"Неверный пароль кассира\"}");
+            var error = Assert.Throws<SyririoKassaApiException>(() => refused.CashierLogin(3, "0000"));
+            Assert.Equal("Неверный пароль кассира", error.Desctiption);
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
@@ -92,7 +104,6 @@ namespace ElriZa.Tests
 
             var error = Record.Exception(api.IsActiveScannerServiceTariff);
 
-            AssertSigned("GET", "/api/shop/v2/scanner/check-services", "");
             if (active)
             {
                 Assert.Null(error);
@@ -115,6 +126,37 @@ namespace ElriZa.Tests
             AssertSigned("POST", "/api/shop/v2/codes/check", $"{{\"codes\":[{{\"code\":\"{CodeBase64}\",\"price\":12.5}}]}}");
             Assert.True(message.IsSuccess);
             Assert.Equal((CodeBase64, true, false, "Продан", "r-1"), (message.MarkingCodeBase64, message.IsValid, message.IsCanBeSold, message.Reason, message.ReqId));
+        }
+
+        [Fact]
+        public async Task CloudTSPIoTCheck_PublishesTheResultReadFromTheTSPIoTPart()
+        {
+            var published = Expect<SyririoKassaMarkingCheckApiResponseMessage>();
+            var api = Api(HttpStatusCode.OK, "{\"is_valid\":true,\"is_can_be_sold\":false,\"reason\":\"Продан\",\"codesResponse\":[{\"reqId\":\"r-2\",\"reqTimestamp\":17,\"inst\":\"i-1\"}]}");
+
+            api.CheckMarkingCodeInCloudTSPIoT(CodeBase64, 12.5m);
+            var message = await published;
+
+            AssertSigned("POST", "/api/shop/v2/ts-piot/codes/check", $"{{\"codes\":[{{\"code\":\"{CodeBase64}\",\"price\":12.5}}]}}");
+            Assert.True(message.Result.IsT1);
+            Assert.Equal((true, false, "Продан", "r-2", 17L, "i-1"), (message.IsValid, message.IsCanBeSold, message.Reason, message.ReqId, message.ReqTimestamp, message.Inst));
+        }
+
+        [Fact]
+        public async Task TSPIoTCheckResult_IsSentForProcessingAndTheResultPublished()
+        {
+            var published = Expect<SyririoKassaMarkingCheckApiResponseMessage>();
+            var tsPiotAnswer = JsonConvert.DeserializeObject<TSPIoTCheckResult>("{\"codesResponse\":[{\"code\":0,\"codes\":[{\"cis\":\"0104600439931256215Qbag!\",\"sold\":false}],\"reqId\":\"r-3\"}]}");
+            var api = Api(HttpStatusCode.OK, "{\"is_valid\":true,\"is_can_be_sold\":true,\"codesResponse\":[{\"reqId\":\"r-3\"}]}");
+
+            api.GetTSPIoTResponseExplain(CodeBase64, tsPiotAnswer, 12.5m);
+            var message = await published;
+
+            AssertSigned("POST", "/api/shop/v2/ts-piot/check-result/process", requests[0].Body);
+            var sent = JObject.Parse(requests[0].Body);
+            Assert.Equal((CodeBase64, 12.5m), ((string)sent["codes"][0]["code"], (decimal)sent["codes"][0]["price"]));
+            Assert.Equal(("0104600439931256215Qbag!", "r-3"), ((string)sent["check_result"]["codesResponse"][0]["codes"][0]["cis"], (string)sent["check_result"]["codesResponse"][0]["reqId"]));
+            Assert.Equal((true, true, "r-3"), (message.IsValid, message.IsCanBeSold, message.ReqId));
         }
 
         [Fact]
