@@ -38,7 +38,7 @@ namespace ElriZa.Core
         private int DEFAULT_COM_PORT_BAUD_RATE = 9600;
         private Parity DEFAULT_COM_PORT_PARITY = Parity.None;
         private int DEFAULT_COM_PORT_DATA_BIT = 5;
-        private StopBits DEFAULT_COM_PORT_STOP_BIT = StopBits.None;
+        private StopBits DEFAULT_COM_PORT_STOP_BIT = StopBits.One;
         
         private int GetIntValue(string key, object defaultValue)
         {

@@ -110,7 +110,10 @@ namespace ElriZa.Core
                 {
                     var context = _listener.GetContext();
                     
-                    HandleRequest(context);
+                    // Запрос обрабатывается в своей задаче: пока он ждёт проверки, следующие получают «ресурс занят»,
+                    // а ошибка одного запроса (клиент ушёл до ответа) не останавливает цикл
+                    Task.Run(() => HandleRequest(context))
+                        .ContinueWith(task => Logger.Error(task.Exception, "Ошибка обработки запроса."), TaskContinuationOptions.OnlyOnFaulted);
                 }
                 catch (HttpListenerException)
                 {
@@ -242,7 +245,7 @@ namespace ElriZa.Core
             Logger.Info("Принят запрос для проверки кода маркировки {Code}.", hexString);
              
             //6) Создём ожидающую задачу на публикацию сообщений
-            _pendingTask = new TaskCompletionSource<SyririoKassaMarkingCodeReceiverResponseMessage>();
+            _pendingTask.Value = new TaskCompletionSource<SyririoKassaMarkingCodeReceiverResponseMessage>();
             
             //7) Публикуем сообщение на проверку кода маркировки
             Publish(new ComDeviceRecievedMessage(this, hexString));
@@ -252,12 +255,13 @@ namespace ElriZa.Core
             try
             {
                   var timeout = 15000;
-                  var cts = new CancellationTokenSource(timeout);
-                  var completed = Task.WhenAny(_pendingTask.Task, Task.Delay(timeout, cts.Token)).Result;
+                  using var cts = new CancellationTokenSource(timeout);
+                  var completed = Task.WhenAny(_pendingTask.Value.Task, Task.Delay(timeout, cts.Token)).Result;
+                  cts.Cancel();
 
-                  if (completed == _pendingTask.Task)
+                  if (completed == _pendingTask.Value.Task)
                   {
-                      var result = _pendingTask.Task.Result;
+                      var result = _pendingTask.Value.Task.Result;
 
                       if (!string.IsNullOrEmpty(result.ErrorDescription))
                       {
@@ -332,21 +336,22 @@ namespace ElriZa.Core
             finally
             {
                 _isBusy = false;
-                _pendingTask = null;
+                _pendingTask.Value.TrySetCanceled();
                 
                 Logger.Debug("Ресурс освобождён.");
             }
         }
         
-        private TaskCompletionSource<SyririoKassaMarkingCodeReceiverResponseMessage> _pendingTask;
+        /// <summary>
+        /// Ожидание ответа на запрос. Ответ публикуется в контексте выполнения проверки, начатой
+        /// публикацией кода (синхронно или из её задач), и значение переходит туда вместе с этим
+        /// контекстом: ответ другой проверки (скана или запроса, чьё время вышло) этому запросу не достаётся
+        /// </summary>
+        private readonly AsyncLocal<TaskCompletionSource<SyririoKassaMarkingCodeReceiverResponseMessage>> _pendingTask = new AsyncLocal<TaskCompletionSource<SyririoKassaMarkingCodeReceiverResponseMessage>>();
 
         private void OnCheckResultMessage(SyririoKassaMarkingCodeReceiverResponseMessage message)
         {
-            if (_pendingTask != null && !_pendingTask.Task.IsCompleted)
-            {
-                _pendingTask.SetResult(message);
-            }
-            else
+            if (_pendingTask.Value == null || !_pendingTask.Value.TrySetResult(message))
             {
                 Logger.Warn("Пришёл ответ, но нет ожидающего запроса. Возможно, тайм-аут или повторный ответ.");
             }

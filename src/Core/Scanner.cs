@@ -140,7 +140,7 @@ namespace ElriZa.Core
                 var barCode = message.Recieved;
                 Logger.Info("Unknown barcode: " + barCode);
                 App.MessageHub.Publish(new ReturnMakingCodeWithoutVerification(this, barCode, false));
-                App.MessageHub.Publish(new SyririoKassaMarkingCodeReceiverResponseMessage(this, barCode, null));
+                App.MessageHub.Publish(new SyririoKassaMarkingCodeReceiverResponseMessage(this, Base64Converter.Convert(barCode), null));
                 return;
             }
 

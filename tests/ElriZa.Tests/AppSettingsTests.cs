@@ -4,6 +4,7 @@ using System.IO.Ports;
 using System.Linq;
 using System.Threading.Tasks;
 using ElriZa.Core;
+using ElriZa.Core.Com;
 using ElriZa.Messages;
 using Xunit;
 using UserSettings = ElriZa.Properties.Settings;
@@ -70,6 +71,18 @@ namespace ElriZa.Tests
             App.Settings.SaveChanges();
 
             Assert.Equal(unsaved == null, App.Settings.IsConfigured);
+        }
+
+        [Fact]
+        public async Task DefaultComValues_OpenThePort()
+        {
+            var available = Expect<ComDeviceAvaliabilityMessage>();
+
+            // a pseudo-terminal stands in for the scanner's port
+            var device = new ComDeviceTestMode("/dev/ptmx", App.Settings.ComDeviceBaudRate, App.Settings.ComDeviceParity, App.Settings.ComDeviceStopBit, App.Settings.ComDeviceDataBit);
+
+            Assert.True((await available).IsAvaliable);
+            device.Close();
         }
 
         [Theory]

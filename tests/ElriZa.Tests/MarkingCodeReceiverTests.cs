@@ -24,6 +24,10 @@ namespace ElriZa.Tests
         private readonly string address;
         private string answerResult;
         private string answerError;
+        /// <summary>
+        /// Once set, the answer comes from a task of the check, as the service's checks answer, when it completes
+        /// </summary>
+        private TaskCompletionSource answerLater;
 
         public MarkingCodeReceiverTests()
         {
@@ -37,7 +41,15 @@ namespace ElriZa.Tests
             App.MessageHub.Subscribe<ComDeviceRecievedMessage>(message =>
             {
                 received.Add(message.Recieved);
-                App.MessageHub.Publish(new SyririoKassaMarkingCodeReceiverResponseMessage(this, answerResult, answerError));
+                var answer = new SyririoKassaMarkingCodeReceiverResponseMessage(this, answerResult, answerError);
+                if (answerLater == null)
+                {
+                    App.MessageHub.Publish(answer);
+                }
+                else
+                {
+                    Task.Run(async () => { await answerLater.Task; App.MessageHub.Publish(answer); });
+                }
             });
 
             receiver = new MarkingCodeReceiver(port);
@@ -86,6 +98,24 @@ namespace ElriZa.Tests
 
             Assert.Equal(HttpStatusCode.BadRequest, status);
             Assert.Equal(answerError, (string)body["description"]);
+        }
+
+        [Fact]
+        public async Task WhileACheckRuns_AnotherRequestIsBusyAndAnotherAnswerIsNotItsOwn()
+        {
+            answerResult = "eyJjb2RlIjoiMDEwNDYwIn0=";
+            answerLater = new TaskCompletionSource();
+            var handedOn = Expect<ComDeviceRecievedMessage>();
+            var pending = Send("POST", "/check/code", $"{{\"code\":\"{CodeBase64}\"}}");
+            await handedOn;
+
+            var (status, _) = await Send("POST", "/check/code", $"{{\"code\":\"{CodeBase64}\"}}");
+            // an answer from outside this request's check: a scan's, or a timed-out request's
+            App.MessageHub.Publish(new SyririoKassaMarkingCodeReceiverResponseMessage(this, "c3RhbGU=", null));
+            answerLater.SetResult();
+
+            Assert.Equal(HttpStatusCode.ServiceUnavailable, status);
+            Assert.Equal((HttpStatusCode.OK, answerResult), ((await pending).Status, (string)(await pending).Body["code"]));
         }
 
         [Theory]
