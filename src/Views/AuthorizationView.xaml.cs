@@ -2,7 +2,7 @@
  * Sign-in window whose close request depends on sign-in state. When App.Settings reports
  * authorization and a current cashier is set, closing only announces itself on App.MessageHub;
  * otherwise the cashier is asked whether to exit the program. A tray click message restores the
- * window through WindowHelper, and hyperlinks open outside the window.
+ * window through WindowHelper until it closes, and hyperlinks open outside the window.
  */
 using System.Windows;
 using System.ComponentModel;
@@ -43,10 +43,11 @@ namespace ElriZa.Views
                 }
             });
 
-            App.MessageHub.Subscribe((TrayShowMainClickMessage message) =>
+            var trayClickToken = App.MessageHub.Subscribe((TrayShowMainClickMessage message) =>
             {
                 WindowHelper.ChangeWindowState(this);
             });
+            Closed += (sender, e) => App.MessageHub.Unsubscribe<TrayShowMainClickMessage>(trayClickToken);
         }
 
         private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)

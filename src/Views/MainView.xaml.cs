@@ -125,8 +125,9 @@ namespace ElriZa.Views
                 }
                 else if (ch == DecimalSeparator)
                 {
-                    // Разделитель допускается один раз
-                    if (currentText.IndexOf(DecimalSeparator) >= 0)
+                    // Разделитель допускается один раз и не перед тремя и более цифрами: из «12345»
+                    // не получится «12,345»
+                    if (currentText.IndexOf(DecimalSeparator) >= 0 || projectedText.Length - projectedText.IndexOf(DecimalSeparator) - 1 > 2)
                     {
                         e.Handled = true;
                         return;

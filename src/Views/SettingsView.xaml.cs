@@ -38,10 +38,11 @@ namespace ElriZa.Views
             InitializeComponent();
             Closing += OnWindowClosing;
 
-            App.MessageHub.Subscribe((TrayShowMainClickMessage message) =>
+            var trayClickToken = App.MessageHub.Subscribe((TrayShowMainClickMessage message) =>
             {
                 WindowHelper.ChangeWindowState(this);
             });
+            Closed += (sender, e) => App.MessageHub.Unsubscribe<TrayShowMainClickMessage>(trayClickToken);
         }
 
         public void OnWindowClosing(object sender, CancelEventArgs e)

@@ -1,11 +1,12 @@
 /*
  * A password entry that keeps the real text in a private field and shows the TextBox either that
  * text or an equal-length run of mask characters. Typing, Space, Backspace, Delete and paste are
- * intercepted and applied to the field. PushPassword then writes the field to the Password
- * property and redraws the box, and the caret index maps one-to-one between mask and password. The
- * isUpdating flag marks these internal writes so the property-changed and TextChanged handlers do
- * not feed them back. An eye toggle in the TextBox's template switches between masked and revealed
- * display.
+ * intercepted and applied to the field; a change that bypasses them, such as a cut, is applied from
+ * TextChanged, and undo is off, since the box's history holds mask characters. PushPassword then
+ * writes the field to the Password property and redraws the box, and the caret index maps
+ * one-to-one between mask and password. The isUpdating flag marks these internal writes so the
+ * property-changed and TextChanged handlers do not feed them back. An eye toggle in the TextBox's
+ * template switches between masked and revealed display.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -236,10 +237,23 @@ namespace ElriZa.UI.UserControls
 
         private void OnTextChanged(object sender, TextChangedEventArgs e)
         {
-            // While masked, the box holds only mask characters, so its text can become the
-            // password only while revealed, and only for changes this control did not make.
-            if (isUpdating || !isRevealed)
+            // Only changes this control did not make are taken. While masked, the box holds mask
+            // characters: each change (a cut, say) is applied to the password at the same place,
+            // with any text it added, and the mask is redrawn.
+            if (isUpdating)
             {
+                return;
+            }
+
+            if (!isRevealed)
+            {
+                foreach (TextChange change in e.Changes)
+                {
+                    password = password.Remove(change.Offset, change.RemovedLength)
+                        .Insert(change.Offset, PART_TextBox.Text.Substring(change.Offset, change.AddedLength));
+                }
+
+                PushPassword(PART_TextBox.CaretIndex);
                 return;
             }
 
