@@ -72,7 +72,7 @@ namespace ElriZa.ViewModels
             {
                 DropComDeviceConnection();
                 selectedcomPortDataBit = value;
-                RaisePropertyChanged("SelectedComPorttDataBit");
+                RaisePropertyChanged("SelectedComPortDataBit");
             }
         }
 
@@ -569,11 +569,7 @@ namespace ElriZa.ViewModels
 
         private void ConnectToComPort()
         {
-            if (tmpComDevice != null)
-            {
-                tmpComDevice.Close();
-                tmpComDevice = null;
-            }
+            DropComDeviceConnection();
             OnComMessageToken = App.MessageHub.Subscribe<ComDeviceRecievedMessage>(OnComMessage);
             OnComErrorMessageToken = App.MessageHub.Subscribe<ComDeviceErrorMessage>(OnComErrorMessage);
             tmpComDevice = new ComDeviceTestMode(selectedComPortDevice.Key, selectedcomPortBaudRate, selectedcomPortParity.Key, selectedComPortStopBit.Key, selectedcomPortDataBit);
@@ -602,8 +598,11 @@ namespace ElriZa.ViewModels
             {
                 String tag = "line-ending-test";
                 int tagStart = code.IndexOf(tag);
-                var lineEnd = code.Substring(tagStart + tag.Length);
-                comDeviceTerminatingChar = Helpers.HexadecimalEncoding.ToHexString(lineEnd);
+                if (tagStart >= 0)
+                {
+                    var lineEnd = code.Substring(tagStart + tag.Length);
+                    comDeviceTerminatingChar = Helpers.HexadecimalEncoding.ToHexString(lineEnd);
+                }
             }
 
             if (barcode == testMarkData && code.Length > 0)
@@ -656,7 +655,7 @@ namespace ElriZa.ViewModels
                 {
                     if (portName == selectedComPortDevice.Key)
                     {
-                        selectedComPortDevice = new KeyValuePair<String, string>(String.Empty, ComPortDevicesList[String.Empty]);
+                        SelectedComPortDevice = new KeyValuePair<String, string>(String.Empty, ComPortDevicesList[String.Empty]);
                     }
                     ComPortDevicesList.Remove(portName);
                 }
