@@ -110,7 +110,7 @@ namespace ElriZa.Core
             }
             set
             {
-                SaveTempValue("ComDevicePort", (String)value);
+                SaveTempValue("ComDevicePort", value);
             }
         }
 
@@ -122,7 +122,7 @@ namespace ElriZa.Core
             }
             set
             {
-                SaveTempValue("ComDeviceTerminatingChar", (String)value);
+                SaveTempValue("ComDeviceTerminatingChar", value);
             }
         }
 
@@ -134,7 +134,7 @@ namespace ElriZa.Core
             }
             set
             {
-                SaveTempValue("ComDeviceBaudRate", (int)value);
+                SaveTempValue("ComDeviceBaudRate", value);
             }
         }
         
@@ -158,7 +158,7 @@ namespace ElriZa.Core
             }
             set
             {
-                SaveTempValue("ComDeviceDataBit", (int)value);
+                SaveTempValue("ComDeviceDataBit", value);
             }
         }
         
@@ -182,7 +182,7 @@ namespace ElriZa.Core
             }
             set
             {
-                SaveTempValue("ShopId", (String)value);
+                SaveTempValue("ShopId", value);
             }
         }
 
@@ -194,7 +194,7 @@ namespace ElriZa.Core
             }
             set
             {
-                SaveTempValue("ShopSecret", (String)value);
+                SaveTempValue("ShopSecret", value);
             }
         }
 
@@ -206,7 +206,7 @@ namespace ElriZa.Core
             }
             set
             {
-                SaveTempValue("ValidateInGIS", (Boolean)value);
+                SaveTempValue("ValidateInGIS", value);
             }
         }
 
@@ -218,7 +218,7 @@ namespace ElriZa.Core
             }
             set
             {
-                SaveTempValue("ValidateInLocalTSPIoT", (Boolean)value);
+                SaveTempValue("ValidateInLocalTSPIoT", value);
             }
         }
 
@@ -242,7 +242,7 @@ namespace ElriZa.Core
             }
             set
             {
-                SaveTempValue("TSPIoTIpAddress", (String)value);
+                SaveTempValue("TSPIoTIpAddress", value);
             }
         }
         
@@ -254,7 +254,7 @@ namespace ElriZa.Core
             }
             set
             {
-                SaveTempValue("TSPIoTPort", (int)value);
+                SaveTempValue("TSPIoTPort", value);
             }
         }
 
@@ -278,7 +278,7 @@ namespace ElriZa.Core
             }
             set
             {
-                SaveTempValue("MarkingCodeReceiverIsRunning", (Boolean)value);
+                SaveTempValue("MarkingCodeReceiverIsRunning", value);
             }
         }
         
@@ -290,7 +290,7 @@ namespace ElriZa.Core
             }
             set
             {
-                SaveTempValue("MarkingCodeReceiverPort", (int)value);
+                SaveTempValue("MarkingCodeReceiverPort", value);
             }
         }
 

@@ -165,9 +165,9 @@ namespace ElriZa.Core
             
             string body;
             string code;
-            string hexString;
+            string markingCode;
             
-            //2) Извлекаем тело запроса
+            // Извлекаем тело запроса
             try
             {
                 using var reader = new StreamReader(request.InputStream, request.ContentEncoding);
@@ -195,7 +195,7 @@ namespace ElriZa.Core
                 return;
             }
             
-            //3) Парсим JSON
+            // Парсим JSON
             try
             {
                 dynamic obj = JsonConvert.DeserializeObject<dynamic>(body);
@@ -225,12 +225,12 @@ namespace ElriZa.Core
                 return;
             }
             
-            //5) Проверка поля code на соответствие формату Base64
+            // Проверка поля code на соответствие формату Base64
              try
              {
                 var codeBytes = Convert.FromBase64String(code);
                 
-                hexString = Encoding.UTF8.GetString(codeBytes);
+                markingCode = Encoding.UTF8.GetString(codeBytes);
              }
              catch (FormatException)
              {
@@ -242,15 +242,15 @@ namespace ElriZa.Core
                  return;
              }
 
-            Logger.Info("Принят запрос для проверки кода маркировки {Code}.", hexString);
+            Logger.Info("Принят запрос для проверки кода маркировки {Code}.", markingCode);
              
-            //6) Создём ожидающую задачу на публикацию сообщений
+            // Создём ожидающую задачу на публикацию сообщений
             _pendingTask.Value = new TaskCompletionSource<SyririoKassaMarkingCodeReceiverResponseMessage>();
             
-            //7) Публикуем сообщение на проверку кода маркировки
-            Publish(new ComDeviceRecievedMessage(this, hexString));
+            // Публикуем сообщение на проверку кода маркировки
+            Publish(new ComDeviceRecievedMessage(this, markingCode));
 
-            //8) Ожидание ответа по маркировке в рамках таймаута (15 сек)
+            // Ожидание ответа по маркировке в рамках таймаута (15 сек)
             
             try
             {
@@ -280,7 +280,7 @@ namespace ElriZa.Core
                           
                           try
                           {
-                              var encoding = Convert.FromBase64String(result.Result);
+                              Convert.FromBase64String(result.Result);
                               
                               base64EncodedMarkingCode = result.Result;
                           }

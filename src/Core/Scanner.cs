@@ -228,8 +228,6 @@ namespace ElriZa.Core
         private void OnCheckCodeMessage(SyririoKassaMarkingCheckApiResponseMessage message)
         {
             App.MessageHub.Publish(new AppStateChangeMessage(this, CheckMarkingCodeStateEnum.Finished));
-
-            _ = message.IsSuccess;
         }
 
         /// <summary>

@@ -36,9 +36,7 @@ namespace ElriZa.StyledWindow
 
             uint postMessageKey = 0x0112;
 
-            uint reserved = 0;
-
-            uint menuFlags = reserved | 0x0100;
+            uint menuFlags = 0x0100;
 
             IntPtr targetWindowHandle = new WindowInteropHelper(targetWindow).Handle;
 
