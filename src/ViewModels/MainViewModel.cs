@@ -4,7 +4,6 @@ using ElriZa.DTO;
 using ElriZa.Helpers;
 using ElriZa.Libs;
 using ElriZa.Messages;
-using ElriZa.Views;
 using Newtonsoft.Json;
 using OneOf;
 using System.Collections.Generic;
@@ -32,7 +31,7 @@ namespace ElriZa.ViewModels
         private SyririoKassaApiException error;
         private string cis;
 
-        private bool isCopyAllowed;
+        private bool isCopyBlocked;
 
         public RelayCommand ShowSettingsCommand { get; }
         public RelayCommand CopyCommand { get; }
@@ -49,7 +48,7 @@ namespace ElriZa.ViewModels
         public MainViewModel()
         {
             ShowSettingsCommand = new RelayCommand(ShowSettings);
-            CopyCommand = new RelayCommand(Copy, _ => isCopyAllowed == false);
+            CopyCommand = new RelayCommand(Copy, _ => isCopyBlocked == false);
             ShowDetailsCommand = new RelayCommand(ShowDetails);
             ShowAuthorizationCommand = new RelayCommand(ShowAuthorization);
             SellMakingCodeCommand = new RelayCommand(SellMakingCodeInLocalTSPIoT);
@@ -76,7 +75,7 @@ namespace ElriZa.ViewModels
             error = null;
 
             IsMarkingCheckSuccesseful = true;
-            isCopyAllowed = false;
+            isCopyBlocked = false;
 
             ShowDetailsLabel = false;
 
@@ -115,9 +114,6 @@ namespace ElriZa.ViewModels
 
         private void OnViewCloseMessage(ViewCloseMessage message)
         {
-            var type = message.WindowType;
-
-            type.Equals(typeof(SettingsView));
         }
 
         private void OnChangeStateMessage(AppStateChangeMessage message)
@@ -337,7 +333,7 @@ namespace ElriZa.ViewModels
             IsMarkingCheckSuccesseful = false;
             IsMarkingCodeCheckInLocalTSPIoT = false;
             ShowDetailsLabel = false;
-            isCopyAllowed = false;
+            isCopyBlocked = false;
 
             IsCanBeSold = false;
             IsCanBeReturn = false;
@@ -362,7 +358,7 @@ namespace ElriZa.ViewModels
                 if (!IsMarkingCheckSuccesseful)
                 {
                     MarkingCodeCheckReason = message.Reason;
-                    isCopyAllowed = true;
+                    isCopyBlocked = true;
                     IsCanBeSold = message.IsCanBeSold;
                     IsCanBeReturn = !IsCanBeSold;
 
@@ -372,7 +368,7 @@ namespace ElriZa.ViewModels
                     return;
                 }
 
-                isCopyAllowed = false;
+                isCopyBlocked = false;
                 MarkingCodeCheckReason = string.Empty;
 
                 IsCanBeSold = message.IsCanBeSold;
@@ -405,7 +401,7 @@ namespace ElriZa.ViewModels
 
             if (message.Error is TSPIoTEmergencyModeException toeex)
             {
-                isCopyAllowed = false;
+                isCopyBlocked = false;
                 
                 error = toeex;
                 
@@ -425,7 +421,7 @@ namespace ElriZa.ViewModels
 
             if (message.Error is SyririoKassaApiException syririoKassaException)
             {
-                isCopyAllowed = true;
+                isCopyBlocked = true;
 
                 error = syririoKassaException;
                 ShowDetailsLabel = true;
@@ -437,7 +433,7 @@ namespace ElriZa.ViewModels
                 return;
             }
 
-            isCopyAllowed = true;
+            isCopyBlocked = true;
             error = null;
             ShowDetailsLabel = false;
 

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
+using ElriZa.Core;
 using ElriZa.Core.Com;
 using ElriZa.Core.Enum;
 using ElriZa.Helpers;
@@ -237,7 +238,7 @@ namespace ElriZa.ViewModels
             {
                 if (Int32.TryParse(markingCodeReceiverPort, out var port))
                 {
-                    return String.Format("http://localhost:{0}{1}", port, "/check/code");
+                    return String.Format("http://localhost:{0}{1}", port, MarkingCodeReceiver.ABSOLUTEPATH);
                 }
                 else
                 {
@@ -607,8 +608,7 @@ namespace ElriZa.ViewModels
 
             if (barcode == testMarkData && code.Length > 0)
             {
-                String message_text = "Маркировка успешно считана";
-                ShowNotifierMessage(message_text, false);
+                ShowNotifierMessage("Маркировка успешно считана", false);
             }
             else
             {
